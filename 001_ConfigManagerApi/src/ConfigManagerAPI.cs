@@ -346,7 +346,7 @@ public class ConfigManagerAPI : IConfigManagerAPI
 
                 // The consumer object is handed to native code, which calls back through it to
                 // deliver log messages and events.
-                var status = _initializeLibraryFunction(_cmConsumer, out _cmLibraryInstance);
+                var status = _initializeLibraryFunction(_cmConsumer, ref _cmLibraryInstance);
                 if (status != CMResults.CM_S_OK)
                 {
                     _logger?.Error("cm_initializeLibrary failed. Status: " + CMResults.ToString(status));
