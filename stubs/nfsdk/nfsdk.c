@@ -67,8 +67,6 @@ typedef struct
     uint64_t id;
     NF_TCP_CONN_INFO tcpInfo;
     NF_UDP_CONN_INFO udpInfo;
-    int suspended;
-    int filteringDisabled;
     uint32_t fcHandle;
     NF_FLOWCTL_STAT stat;
 } CONNECTION;
@@ -185,6 +183,15 @@ static NF_STATUS count_bytes(int tcp, uint64_t id, int received, int len)
         c->stat.inBytes += (uint64_t)len;
     else
         c->stat.outBytes += (uint64_t)len;
+    return NF_STATUS_SUCCESS;
+}
+
+static NF_STATUS get_stat(int tcp, uint64_t id, NF_FLOWCTL_STAT *pStat)
+{
+    CONNECTION *c = find_connection(tcp, id);
+    if (c == NULL || pStat == NULL)
+        return NF_STATUS_FAIL;
+    *pStat = c->stat;
     return NF_STATUS_SUCCESS;
 }
 
@@ -405,40 +412,28 @@ NF_STATUS nfsdk_tcpClose(uint64_t id)
     return remove_connection(1, id);
 }
 
+/* Calls that only need a known connection. */
+
 NF_STATUS nfsdk_tcpSetConnectionState(uint64_t id, int suspended)
 {
-    CONNECTION *c = find_connection(1, id);
-    if (c == NULL)
-        return NF_STATUS_FAIL;
-    c->suspended = suspended;
-    return NF_STATUS_SUCCESS;
+    (void)suspended;
+    return status(find_connection(1, id) != NULL);
 }
 
 NF_STATUS nfsdk_udpSetConnectionState(uint64_t id, int suspended)
 {
-    CONNECTION *c = find_connection(0, id);
-    if (c == NULL)
-        return NF_STATUS_FAIL;
-    c->suspended = suspended;
-    return NF_STATUS_SUCCESS;
+    (void)suspended;
+    return status(find_connection(0, id) != NULL);
 }
 
 NF_STATUS nfsdk_tcpDisableFiltering(uint64_t id)
 {
-    CONNECTION *c = find_connection(1, id);
-    if (c == NULL)
-        return NF_STATUS_FAIL;
-    c->filteringDisabled = 1;
-    return NF_STATUS_SUCCESS;
+    return status(find_connection(1, id) != NULL);
 }
 
 NF_STATUS nfsdk_udpDisableFiltering(uint64_t id)
 {
-    CONNECTION *c = find_connection(0, id);
-    if (c == NULL)
-        return NF_STATUS_FAIL;
-    c->filteringDisabled = 1;
-    return NF_STATUS_SUCCESS;
+    return status(find_connection(0, id) != NULL);
 }
 
 NF_STATUS nfsdk_tcpSetSockOpt(uint64_t id, int optname, const void *optval, int optlen)
@@ -487,20 +482,12 @@ NF_STATUS nfsdk_ipPostReceive(const char *buf, int len, NF_IP_PACKET_OPTIONS *op
 
 NF_STATUS nfsdk_getTCPStat(uint64_t id, NF_FLOWCTL_STAT *pStat)
 {
-    CONNECTION *c = find_connection(1, id);
-    if (c == NULL || pStat == NULL)
-        return NF_STATUS_FAIL;
-    *pStat = c->stat;
-    return NF_STATUS_SUCCESS;
+    return get_stat(1, id, pStat);
 }
 
 NF_STATUS nfsdk_getUDPStat(uint64_t id, NF_FLOWCTL_STAT *pStat)
 {
-    CONNECTION *c = find_connection(0, id);
-    if (c == NULL || pStat == NULL)
-        return NF_STATUS_FAIL;
-    *pStat = c->stat;
-    return NF_STATUS_SUCCESS;
+    return get_stat(0, id, pStat);
 }
 
 /* Flow control */
