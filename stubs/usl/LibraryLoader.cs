@@ -44,7 +44,6 @@ public sealed class LibraryLoader : IDisposable
     /// </summary>
     public T LoadFunction<T>(string? functionName = null) where T : Delegate
     {
-        ObjectDisposedException.ThrowIf(_handle == IntPtr.Zero, this);
         var name = functionName ?? typeof(T).Name;
         var address = NativeLibrary.GetExport(_handle, name);
         return Marshal.GetDelegateForFunctionPointer<T>(address);
