@@ -25,7 +25,6 @@ public sealed class LibraryLoader : IDisposable
     /// </summary>
     public LibraryLoader(string libraryFileName, Func<string, bool>? verificationCallback, ILogger? logger)
     {
-        ArgumentException.ThrowIfNullOrEmpty(libraryFileName);
         _libraryFileName = libraryFileName;
         _logger = logger;
 
