@@ -384,6 +384,14 @@ public class ConfigManagerAPI : IConfigManagerAPI
                 {
                     if (finalSucceeded)
                     {
+                        // The configuration interface was queried from the instance, so it is
+                        // released first, as in unInitialize().
+                        if (_configurationData != null)
+                        {
+                            Marshal.ReleaseComObject(_configurationData);
+                            _configurationData = null;
+                        }
+
                         // Release the COM object if the library instance is not null
                         if (_cmLibraryInstance != null)
                         {
@@ -504,20 +512,20 @@ public class ConfigManagerAPI : IConfigManagerAPI
             // Uninitialize the current library instance
             try
             {
-                // On failure, _initialized becomes false but the instance stays loaded.
-                // unInitialize() then refuses to run because the flag is false.
+                // On any failure below, unInitialize() releases the instance, finalizes and
+                // unloads the library, so a later initialize() can load it again.
                 _cmLibraryInstance.uninitialize();
             }
             catch (COMException ex)
             {
                 _logger?.Error(ex, "Failed to uninitialize library during refresh. Status: " + CMResults.ToString(ex.HResult));
-                _initialized = false;
+                unInitialize();
                 return false;
             }
             catch (Exception ex)
             {
                 _logger?.Error(ex, "Failed to uninitialize library during refresh, exception: " + ex.Message);
-                _initialized = false;
+                unInitialize();
                 return false;
             }
             
@@ -525,7 +533,7 @@ public class ConfigManagerAPI : IConfigManagerAPI
             if (!initializeLibrary(tenantId, deviceId, userId, workingDirectoryPath))
             {
                 _logger?.Error("Failed to reinitialize library during refresh");
-                _initialized = false;
+                unInitialize();
                 return false;
             }
 
@@ -533,7 +541,7 @@ public class ConfigManagerAPI : IConfigManagerAPI
             if (!getConfigurationDataInterface())
             {
                 _logger?.Error("Failed to get configuration data interface during refresh");
-                _initialized = false;
+                unInitialize();
                 return false;
             }
 
