@@ -30,8 +30,8 @@ namespace pm.api
         readonly Func<string, bool>? _libraryVerificationCallback;
         /// <summary>
         /// Guards _initialized, the native function pointers, _libraryHelper and
-        /// _pmLibraryInstance. Configure, Start and Stop hold it only long enough to copy the
-        /// instance reference.
+        /// _pmLibraryInstance. Configure, Start and Stop also hold it during the native call, so
+        /// UninitializeAsync cannot release the instance or unload the DLL under that call.
         /// </summary>
         readonly object _lockObject = new object();
 
@@ -168,13 +168,16 @@ namespace pm.api
                             _pmLibraryInstance.initialize(paramsJson);
                             _initialized = true;
                         }
-                        catch (COMException comExc)
+                        catch (Exception exc)
                         {
-                            _logger?.Error(comExc, $"Library initialize failed. Status: {comExc.HResult}");
+                            _logger?.Error(exc, $"Library initialize failed. Status: {exc.HResult}");
                             // This cleanup runs in reverse order of setup: release the COM object,
                             // then finalize, then unload in the finally block. The object's code
                             // lives in the DLL, so it must be released before the DLL is unloaded.
-                            Marshal.ReleaseComObject(_pmLibraryInstance);
+                            if (_pmLibraryInstance is not null)
+                            {
+                                Marshal.ReleaseComObject(_pmLibraryInstance);
+                            }
                             _pmLibraryInstance = null;
                             _finalizeLibraryFunction?.Invoke();
                             return false;
@@ -204,8 +207,8 @@ namespace pm.api
 
                 lock (_lockObject)
                 {
-                    // Only the reference is copied under the lock. The native call runs outside
-                    // it, so a long configure does not block UninitializeAsync.
+                    // The reference is copied under the lock. The native call below takes the
+                    // lock again, so UninitializeAsync waits for a long configure to finish.
                     config = _pmLibraryInstance;
                 }
 
@@ -217,7 +220,11 @@ namespace pm.api
 
                 try
                 {
-                    config.configure(configJson);
+                    // An instance released since the snapshot throws InvalidComObjectException.
+                    lock (_lockObject)
+                    {
+                        config.configure(configJson);
+                    }
                     return true;
                 }
                 catch (COMException e)
@@ -242,8 +249,8 @@ namespace pm.api
 
                 lock (_lockObject)
                 {
-                    // Same snapshot pattern as ConfigureAsync: the lock is released before calling
-                    // into the library.
+                    // Same snapshot pattern as ConfigureAsync: the native call below takes the
+                    // lock again.
                     library = _pmLibraryInstance;
                 }
 
@@ -255,7 +262,10 @@ namespace pm.api
 
                 try
                 {
-                    library.start();
+                    lock (_lockObject)
+                    {
+                        library.start();
+                    }
                     return true;
                 }
                 catch (COMException e)
@@ -280,8 +290,8 @@ namespace pm.api
 
                 lock (_lockObject)
                 {
-                    // Same snapshot pattern as ConfigureAsync: the lock is released before calling
-                    // into the library.
+                    // Same snapshot pattern as ConfigureAsync: the native call below takes the
+                    // lock again.
                     library = _pmLibraryInstance;
                 }
 
@@ -293,7 +303,10 @@ namespace pm.api
 
                 try
                 {
-                    library.stop();
+                    lock (_lockObject)
+                    {
+                        library.stop();
+                    }
                     return true;
                 }
                 catch (COMException e)
