@@ -448,22 +448,30 @@ namespace nfapinet
         {
             NF_RULE rule;
             var rulesPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal(rules.Length * System.Runtime.InteropServices.Marshal.SizeOf(typeof(NF_RULE)));
-            var positionPtr = rulesPtr.ToInt64();
-            for (var i = 0; i < rules.Length; i++)
+            try
             {
-                // Address fields are normalised on the local copy just before that copy is
-                // written.
-                rule = rules[i];
-                updateAddressLength(ref rule.localIpAddress);
-                updateAddressLength(ref rule.localIpAddressMask);
-                updateAddressLength(ref rule.remoteIpAddress);
-                updateAddressLength(ref rule.remoteIpAddressMask);
-                // fDeleteOld is false because the freshly allocated block holds no earlier
-                // structure whose contents could be released.
-                System.Runtime.InteropServices.Marshal.StructureToPtr(rule, new IntPtr(positionPtr), false);
-                positionPtr += System.Runtime.InteropServices.Marshal.SizeOf(typeof(NF_RULE));
+                var positionPtr = rulesPtr.ToInt64();
+                for (var i = 0; i < rules.Length; i++)
+                {
+                    // Address fields are normalised on the local copy just before that copy is
+                    // written.
+                    rule = rules[i];
+                    updateAddressLength(ref rule.localIpAddress);
+                    updateAddressLength(ref rule.localIpAddressMask);
+                    updateAddressLength(ref rule.remoteIpAddress);
+                    updateAddressLength(ref rule.remoteIpAddressMask);
+                    // fDeleteOld is false because the freshly allocated block holds no earlier
+                    // structure whose contents could be released.
+                    System.Runtime.InteropServices.Marshal.StructureToPtr(rule, new IntPtr(positionPtr), false);
+                    positionPtr += System.Runtime.InteropServices.Marshal.SizeOf(typeof(NF_RULE));
+                }
+                return _nfsdkSetRules(rulesPtr, rules.Length);
             }
-            return _nfsdkSetRules(rulesPtr, rules.Length);
+            finally
+            {
+                // The native call copies the rules, so the block is freed on every path.
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(rulesPtr);
+            }
         }
 
         /// <summary>
@@ -473,18 +481,26 @@ namespace nfapinet
         {
             NF_RULE_EX rule;
             var rulesPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal(rules.Length * System.Runtime.InteropServices.Marshal.SizeOf(typeof(NF_RULE_EX)));
-            var positionPtr = rulesPtr.ToInt64();
-            for (var i = 0; i < rules.Length; i++)
+            try
             {
-                rule = rules[i];
-                updateAddressLength(ref rule.localIpAddress);
-                updateAddressLength(ref rule.localIpAddressMask);
-                updateAddressLength(ref rule.remoteIpAddress);
-                updateAddressLength(ref rule.remoteIpAddressMask);
-                System.Runtime.InteropServices.Marshal.StructureToPtr(rule, new IntPtr(positionPtr), false);
-                positionPtr += System.Runtime.InteropServices.Marshal.SizeOf(typeof(NF_RULE_EX));
+                var positionPtr = rulesPtr.ToInt64();
+                for (var i = 0; i < rules.Length; i++)
+                {
+                    rule = rules[i];
+                    updateAddressLength(ref rule.localIpAddress);
+                    updateAddressLength(ref rule.localIpAddressMask);
+                    updateAddressLength(ref rule.remoteIpAddress);
+                    updateAddressLength(ref rule.remoteIpAddressMask);
+                    System.Runtime.InteropServices.Marshal.StructureToPtr(rule, new IntPtr(positionPtr), false);
+                    positionPtr += System.Runtime.InteropServices.Marshal.SizeOf(typeof(NF_RULE_EX));
+                }
+                return _nfsdkSetRulesEx(rulesPtr, rules.Length);
             }
-            return _nfsdkSetRulesEx(rulesPtr, rules.Length);
+            finally
+            {
+                // The native call copies the rules, so the block is freed on every path.
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(rulesPtr);
+            }
         }
 
         public static NF_STATUS nfsdk_deleteRules()
